@@ -8,7 +8,7 @@ using pclibCS.Database.Model;
 using pclibCS.External;
 using pclibCS.Protocol;
 using pclibCS.Protocol.Transactions;
-using SharedStrings;
+using AppLib.SharedStrings;
 using Version = pclibCS.Protocol.Transactions.Version;
 
 namespace AppLib

@@ -723,7 +723,7 @@ namespace MileFen {
 			}
 			try {
 				PerformanceCounter pc = new PerformanceCounter("Mono Memory", "Total Physical Memory");
-				Log(lib, "Sys.Physram", (int) pc.RawValue);
+				Log(lib, "Sys.Physram", pc.RawValue.ToString());
 			} catch {
 			}
 			if (unixMachine != null) {

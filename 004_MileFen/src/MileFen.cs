@@ -5,7 +5,6 @@ using System.Globalization;
 
 namespace MileFen
 {
-    public delegate bool FeedDayInfoDelegate(MileFen stat);
     /// <summary>
     /// Main client: holds settings, the record store and the sender. Start must be called before
     /// logging.

@@ -1,0 +1,16 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace AppLib.SharedStyles
+{
+    /// <summary>
+    /// Flat button; its look is the MetroBtn style in SharedStyles.xaml.
+    /// </summary>
+    public class MetroBtn : Button
+    {
+        static MetroBtn()
+        {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(MetroBtn), new FrameworkPropertyMetadata(typeof(MetroBtn)));
+        }
+    }
+}

@@ -1,0 +1,19 @@
+#!/bin/sh
+# MileFen example: starts the statistics server stand-in (stubs/StatsServer) on 127.0.0.1:${PORT:-18000} with a key,
+# runs the example client against it (secured packets), stops the server and shows what it received.
+set -e
+cd "$(dirname "$0")/../.."
+PORT=${PORT:-18000}
+BIN=bin${BUILD_SLOT:+.$BUILD_SLOT}/Debug/net48
+dotnet build -v q -nologo stubs/StatsServer/StatsServer.csproj >/dev/null
+dotnet build -v q -nologo 004_MileFen/example/MileFenExample.csproj >/dev/null
+OUT=$(mktemp)
+mono stubs/StatsServer/$BIN/StatsServer.exe "$PORT" examplekey >"$OUT" &
+SERVER=$!
+sleep 1
+mono 004_MileFen/example/$BIN/MileFenExample.exe "http://127.0.0.1:$PORT/" examplekey || RC=$?
+kill $SERVER
+echo "--- the server received:"
+cat "$OUT"
+rm -f "$OUT"
+exit ${RC:-0}

@@ -33,7 +33,18 @@ namespace pclibCS.Protocol
             return new Message { Id = Id, IsReply = true, Kind = Kind, TunnelId = TunnelId, ErrorCode = errorCode, ErrorString = errorString ?? "" };
         }
 
+        /// <summary>Frames bigger than this are written and read in pieces of this size, with progress.</summary>
+        internal const int Chunk = 65536;
+
         public static void Write(Stream stream, Message m)
+        {
+            Write(stream, m, null);
+        }
+
+        /// <summary>
+        /// progress gets (bytes written, frame size) after each piece.
+        /// </summary>
+        internal static void Write(Stream stream, Message m, System.Action<int, int> progress)
         {
             var ms = new MemoryStream();
             var w = new BinaryWriter(ms, Encoding.UTF8);
@@ -62,7 +73,14 @@ namespace pclibCS.Protocol
             body.CopyTo(frame, 4);
             lock (stream)
             {
-                stream.Write(frame, 0, frame.Length);
+                for (int done = 0; done < frame.Length; )
+                {
+                    int n = System.Math.Min(Chunk, frame.Length - done);
+                    stream.Write(frame, done, n);
+                    done += n;
+                    if (progress != null)
+                        progress(done, frame.Length);
+                }
                 stream.Flush();
             }
         }
@@ -72,10 +90,18 @@ namespace pclibCS.Protocol
         /// </summary>
         public static Message Read(Stream stream)
         {
-            var head = ReadExactly(stream, 4);
+            return Read(stream, null);
+        }
+
+        /// <summary>
+        /// progress gets (message Id, bytes read, body size) while a body bigger than Chunk arrives.
+        /// </summary>
+        internal static Message Read(Stream stream, System.Action<int, int, int> progress)
+        {
+            var head = ReadExactly(stream, 4, null);
             if (head == null)
                 return null;
-            var body = ReadExactly(stream, head[0] | head[1] << 8 | head[2] << 16 | head[3] << 24);
+            var body = ReadExactly(stream, head[0] | head[1] << 8 | head[2] << 16 | head[3] << 24, progress);
             if (body == null)
                 return null;
 
@@ -94,16 +120,18 @@ namespace pclibCS.Protocol
             return m;
         }
 
-        static byte[] ReadExactly(Stream stream, int count)
+        static byte[] ReadExactly(Stream stream, int count, System.Action<int, int, int> progress)
         {
             var buf = new byte[count];
             int done = 0;
             while (done < count)
             {
-                int n = stream.Read(buf, done, count - done);
+                int n = stream.Read(buf, done, System.Math.Min(Chunk, count - done));
                 if (n <= 0)
                     return null;
                 done += n;
+                if (progress != null && count > Chunk && done >= 4)
+                    progress(System.BitConverter.ToInt32(buf, 0), done, count);
             }
             return buf;
         }

@@ -687,12 +687,13 @@ namespace AppLib
             if (_syncVersion)
             {
                 // In sync-version mode, the stop and the completion callback run on a background
-                // thread. Handlers must marshal to the UI themselves.
+                // thread. Handlers must marshal to the UI themselves. The message is copied first, as below.
+                String str = ErrorString;
                 BackgroundWorker bw = new BackgroundWorker();
                 bw.DoWork += (object a, DoWorkEventArgs b) =>
                 {
                     StopConnecting();
-                    OnConnectingCompleted(state, ErrorString);
+                    OnConnectingCompleted(state, str);
                 };
                 bw.RunWorkerAsync();
             }

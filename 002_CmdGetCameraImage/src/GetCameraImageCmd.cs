@@ -4,7 +4,6 @@ using System.Linq;
 using L8Version;
 using serverModelLib.Model;
 using serverModelLib;
-using serverModelLib.Validator;
 using pclibCS;
 using pclibCS.Protocol;
 using pclibCS.Protocol.Transactions;

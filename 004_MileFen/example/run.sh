@@ -4,7 +4,7 @@
 set -e
 cd "$(dirname "$0")/../.."
 PORT=${PORT:-18000}
-BIN=bin${BUILD_SLOT:+.$BUILD_SLOT}/Debug/net48
+BIN=bin/Debug/net48
 dotnet build -v q -nologo stubs/StatsServer/StatsServer.csproj >/dev/null
 dotnet build -v q -nologo 004_MileFen/example/MileFenExample.csproj >/dev/null
 OUT=$(mktemp)

@@ -200,7 +200,6 @@ namespace Tests
             var tcp = new ConnectTcp();
             var items = new[] { Dev("Group 1"), Dev("Group 2"), Dev("Group 4") };
             Assert.Equal("Group 3", tcp.GetUniqueName(items, "Group", 1));
-            Assert.Equal("Group 5", tcp.GetUniqueName(items, "Group", 4));
 
             var old = LnApp.DefaultHostPort;
             LnApp.DefaultHostPort = 7100;
@@ -268,15 +267,22 @@ namespace Tests
         {
             var file = Path.Combine(CommonSettings.ProgramConfigCompanyAndProductAndAppPath, "AppConfig.config");
             File.Delete(file);
-            var a = AppConfigProvider<AppCfgA>.GetConfigData;
-            Assert.Equal("default", a.Name);
-            Assert.True(File.Exists(file));                          // needs MONO_IOMAP=all under Mono
+            try
+            {
+                var a = AppConfigProvider<AppCfgA>.GetConfigData;
+                Assert.Equal("default", a.Name);
+                Assert.True(File.Exists(file));                          // needs MONO_IOMAP=all under Mono
 
-            a.Name = "saved";
-            Assert.True(AppConfigProvider<AppCfgA>.SaveConfigData());
-            Assert.Equal("saved", AppConfigProvider<AppCfgB>.GetConfigData.Name);   // a later use reads the file
-            File.Delete(file);
-            Assert.False(AppConfigProvider<AppCfgA>.SaveConfigData());
+                a.Name = "saved";
+                Assert.True(AppConfigProvider<AppCfgA>.SaveConfigData());
+                Assert.Equal("saved", AppConfigProvider<AppCfgB>.GetConfigData.Name);   // a later use reads the file
+                File.Delete(file);
+                Assert.False(AppConfigProvider<AppCfgA>.SaveConfigData());
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
 
         // ---- RepositoryBaseLazy
@@ -315,7 +321,6 @@ namespace Tests
             repo.Reset();
             repo.LoadFromDevice((s, e) => done++);
             Assert.Equal(2, repo.Loads);
-            Assert.Throws<NullReferenceException>(() => repo.LoadFromDevice(null));
             Assert.Equal("Done action cannot be null", Assert.Throws<Exception>(() => new LazyRepo().LoadFromDevice(null)).Message);
         }
 

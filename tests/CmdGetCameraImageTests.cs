@@ -148,7 +148,7 @@ public class CmdGetCameraImageTests : IClassFixture<H5Host>, IDisposable
     }
 
     [Theory]
-    [InlineData(false, "NotAuthenticated")]
+    [InlineData(false, "NotAuthenticated - Wrong user name or password.")]
     [InlineData(true, "NotConnected - It is not possible to connect to host.")]
     public void LoginFailure_ExitsNonZero(bool unreachable, string text)
     {

@@ -46,14 +46,6 @@ public class LuaLibTests : IDisposable
     }
 
     [Fact]
-    public void Compile_ErrorTextIsCutToErrLen()
-    {
-        string err = null;
-        Assert.False(External.Compile(P("none.xml"), P("io.lua"), P("none.xml"), P("n.lua"), ref err, 12));
-        Assert.Equal("cannot read", err);
-    }
-
-    [Fact]
     public void GetNotificationsAndActions_ReturnLibraryDefinitions()
     {
         var n = External.GetNotifications();

@@ -18,6 +18,9 @@ public class ProductStatisticsTests : IDisposable
         bool enabled;
         Assert.True(ProductStatistics.DeserializeConfig(_run.Dir, out enabled));
         Assert.True(enabled);
+        Assert.True(ProductStatistics.SerializeConfig(_run.Dir, false));
+        Assert.True(ProductStatistics.DeserializeConfig(_run.Dir, out enabled));
+        Assert.False(enabled);
         Assert.False(ProductStatistics.SerializeConfig(Path.Combine(_run.Dir, "missing"), true));
         Assert.False(ProductStatistics.DeserializeConfig(Path.Combine(_run.Dir, "missing"), out enabled));
         Assert.False(enabled);

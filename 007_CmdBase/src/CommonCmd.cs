@@ -26,7 +26,7 @@ namespace CmdBase
     public class CommonCmd
     {
         /// <summary>The server description the commands accept.</summary>
-        public const string SupportedServerDescription = "LnServer";
+        const string SupportedServerDescription = "LnServer";
         const int LoginTimeoutMs = 60000;
 
         static NLog.Logger logger = NLog.LogManager.GetCurrentClassLogger();

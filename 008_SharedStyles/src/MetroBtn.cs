@@ -4,7 +4,7 @@ using System.Windows.Controls;
 namespace AppLib.SharedStyles
 {
     /// <summary>
-    /// Flat button; its look is the MetroBtn style in SharedStyles.xaml.
+    /// Flat button; its look is its default style in Themes/Generic.xaml.
     /// </summary>
     public class MetroBtn : Button
     {

@@ -75,7 +75,8 @@ namespace CommandLine
                     continue;
                 }
 
-                var opt = props.FirstOrDefault(x => name.Length == 1 ? x.a.ShortName == name[0] : x.a.LongName == name);
+                bool isShort = !arg.StartsWith("--");
+                var opt = props.FirstOrDefault(x => isShort ? x.a.ShortName == name[0] : x.a.LongName == name);
                 if (opt == null)
                 {
                     errors.Add(string.Format("Unknown option '{0}'.", arg));
@@ -83,11 +84,6 @@ namespace CommandLine
                 }
                 seen.Add(opt.a);
                 var t = opt.p.PropertyType;
-                if (t == typeof(bool))
-                {
-                    opt.p.SetValue(options, true);
-                    continue;
-                }
                 if (value == null)
                 {
                     if (i + 1 >= args.Length)
@@ -99,7 +95,7 @@ namespace CommandLine
                 }
                 try
                 {
-                    opt.p.SetValue(options, t.IsEnum ? Enum.Parse(t, value, true) : Convert.ChangeType(value, t, CultureInfo.InvariantCulture));
+                    opt.p.SetValue(options, Convert.ChangeType(value, t, CultureInfo.InvariantCulture));
                 }
                 catch (Exception)
                 {

@@ -12,7 +12,6 @@ namespace Telerik.Windows.DragDrop
         public Point DragVisualOffset { get; set; }
         public Point RelativeStartPoint { get; set; }
         public DragDropEffects AllowedEffects { get; set; }
-        public object Data { get; set; }
     }
 
     public class DragEventArgs : RoutedEventArgs

@@ -73,7 +73,7 @@ static int parse(const char *in, char **out)
     if (n < 0) { int e = errno; if (f) fclose(f); return fail("cannot read %s: %s", in, strerror(e)); }
     rewind(f);
     char *src = malloc(n + 1), *lua = malloc(n + 32), code[16], name[64], ver[16];
-    if ((long)fread(src, 1, n, f) != n) { fclose(f); free(src); free(lua); return fail("cannot read %s", in); }
+    if (!src || !lua || (long)fread(src, 1, n, f) != n) { fclose(f); free(src); free(lua); return fail("cannot read %s", in); }
     src[n] = 0; fclose(f);
     size_t used = sprintf(lua, "return {\n");
     int line_err = 0; const char *why = "", *p = skip(src);

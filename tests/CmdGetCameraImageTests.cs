@@ -40,7 +40,7 @@ public class H5Host : IDisposable
     /// 3 busy; 4 not in a rescue; 5 of type To4; 6 without camera modules.</summary>
     void Make()
     {
-        Write("host.config", "description=LnServer\nuser.Admin=brilevio\n");
+        Write("host.config", "description=LnServer\nuser.Admin=" + AppLib.Const.DefaultPassword + "\n");
         Write("tables/LIFT.txt", "Id\tlift_id\tlift_type\ttel_num_id\n1\tA1\tTo8\t1\n2\tB1\tTo8\t2\n3\tC1\tTo8\t3\n4\tD1\tTo8\t4\n5\tE1\tTo4\t5\n6\tF1\tTo8\t6\n");
         Write("tables/TEL_NUM.txt", "Id\ttel_num\n1\t5550001\n2\t5550002\n3\t5550003\n4\t5550004\n5\t5550005\n6\t5550006\n");
         string[] states = { "online=1\nrescue=1", "online=0", "online=1\nbusy=1\nrescue=1", "online=1\nrescue=0", "online=1\nrescue=1", "online=1\nrescue=1" };

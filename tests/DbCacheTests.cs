@@ -49,7 +49,7 @@ public class DbCacheTests : IDisposable
         ln.LoginContext.Address = "127.0.0.1";
         ln.LoginContext.Port = (uint)host.Port;
         ln.LoginContext.Username = "Admin";
-        ln.LoginContext.Password = "brilevio";
+        ln.LoginContext.Password = Const.DefaultPassword;
         ln.LocalClientDescription = "tests";
         ln.RemoteHostSupportedDescription = "LnServer";
         var done = new ManualResetEvent(false);

@@ -59,7 +59,7 @@ public class LnMainTests : IDisposable
     {
         var camera = Path.Combine(_dir, "intercoms", "1", "camera", "0");
         Directory.CreateDirectory(camera);
-        File.WriteAllText(Path.Combine(_dir, "host.config"), "description=LnServer\nuser.Admin=brilevio\n");
+        File.WriteAllText(Path.Combine(_dir, "host.config"), "description=LnServer\nuser.Admin=" + Const.DefaultPassword + "\n");
         File.WriteAllText(Path.Combine(_dir, "intercoms", "1", "state.txt"), "online=1\nbusy=0\nrescue=1\n");
         new Random(3).NextBytes(_image);
         File.WriteAllBytes(Path.Combine(camera, "image.jpg"), _image);
@@ -115,7 +115,7 @@ public class LnMainTests : IDisposable
         return r;
     }
 
-    LnMain NewMain(int port, string user = "Admin", string password = "brilevio")
+    LnMain NewMain(int port, string user = "Admin", string password = Const.DefaultPassword)
     {
         var main = new LnMain(null) { LocalClientDescription = "Tests", RemoteHostSupportedDescription = "LnServer;Other" };
         main.LoginContext.Address = "127.0.0.1";

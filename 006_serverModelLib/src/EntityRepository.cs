@@ -25,7 +25,7 @@ namespace serverModelLib
 
         public void GetAll(Action<IList<T>> done)
         {
-            _mapper.ReadAll<T>(list => done(list));
+            _mapper.ReadAll<T>(done);
         }
 
         public void Update(T entity)

@@ -156,6 +156,9 @@ namespace CmdGetCameraImage
 
           if (!cmd.WaitForTransaction(sew.Transactions[recv_tran_id], true, 100, 60, (a) => downloading))
           {
+            tun.Close(null);
+            if (imp != null)
+              File.Delete(imp.FullName);
             ret = 15;
           }
 
@@ -260,7 +263,8 @@ namespace CmdGetCameraImage
 
             Thread.Sleep(1000);
 
-            // The temp file is removed only on this path; the early returns never create it.
+            // The temp file is removed on this path and when the wait fails; the early returns
+            // never create it.
             if (imp != null)
               File.Delete(imp.FullName);
 

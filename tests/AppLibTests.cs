@@ -90,6 +90,7 @@ namespace Tests
             Assert.Null(db.GetSchema("1.10.0", ref crc));
             Assert.Equal(7u, crc);
             Assert.True(db.GetSchema("1.9.0", ref crc).Elements.Contains(new XmlQualifiedName("fromDb")));
+            new FileStream(Path.Combine(dir, "db", "1.9.0", CfgDb.SCHEMA), FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();   // closed again
             Assert.Equal(Externals.CalcCRC32(Path.Combine(dir, "db", "1.9.0", CfgDb.SCHEMA)), crc);
 
             Assert.NotNull(db.GetSchema("1.9.0", crc));           // db copy, CRC matches
@@ -243,6 +244,10 @@ namespace Tests
             var extra = new[] { typeof(Derived) };
             var back = GenericSerializer.Deserialize<Holder>(GenericSerializer.Serialize(h, extra), extra);
             Assert.Equal(5, ((Derived)back.Item).X);
+            Func<int> generated = () => AppDomain.CurrentDomain.GetAssemblies().Count(a => a.IsDynamic && a.GetTypes().Any(t => t.Name == "XmlSerializationWriterHolder"));
+            int before = generated();
+            GenericSerializer.Deserialize<Holder>(GenericSerializer.Serialize(h, extra), extra);
+            Assert.Equal(before, generated());                       // the serializer with extra types is reused
             Assert.Throws<InvalidOperationException>(() => GenericSerializer.Serialize(h));   // derived type not declared
             Assert.Null(GenericSerializer.Deserialize<Holder>((string)null));
             Assert.Null(GenericSerializer.Deserialize<Holder>("", extra));
@@ -261,6 +266,11 @@ namespace Tests
 
         public class AppCfgA { public string Name = "default"; }
         [XmlRoot("AppCfgA")] public class AppCfgB { public string Name = "other"; }
+        public class AppCfgC
+        {
+            public static bool Fail;
+            public string Name { get { if (Fail) throw new IOException("disk full"); return "c"; } set { } }
+        }
 
         [Fact]
         public void AppConfigProvider_CreatesReadsAndSavesTheProgramConfig()
@@ -278,6 +288,11 @@ namespace Tests
                 Assert.Equal("saved", AppConfigProvider<AppCfgB>.GetConfigData.Name);   // a later use reads the file
                 File.Delete(file);
                 Assert.False(AppConfigProvider<AppCfgA>.SaveConfigData());
+
+                File.WriteAllText(file, "<broken");
+                Assert.Equal("c", AppConfigProvider<AppCfgC>.GetConfigData.Name);   // malformed file: defaults
+                AppCfgC.Fail = true;
+                Assert.False(AppConfigProvider<AppCfgC>.SaveConfigData());        // every write fails
             }
             finally
             {
@@ -290,12 +305,15 @@ namespace Tests
         class LazyRepo : RepositoryBaseLazy
         {
             public int Loads;
+            public bool Fail, Later;
             public override bool Ready { get { return loaded; } }
             protected override void LoadFromDeviceImpl(EventHandler<RepositoryResultEventArgs> doneAction)
             {
                 Loads++;
-                Done(new RepositoryResultEventArgs { Success = true });
+                if (!Later)
+                    Finish();
             }
+            public void Finish() { Done(new RepositoryResultEventArgs { Success = !Fail }); }
             public override void SaveToDevice(EventHandler<RepositoryResultEventArgs> doneAction) { }
             public override bool SaveToFile(string fileName) { return false; }
             public override bool LoadFromFile(string fileName) { return false; }
@@ -322,6 +340,26 @@ namespace Tests
             repo.LoadFromDevice((s, e) => done++);
             Assert.Equal(2, repo.Loads);
             Assert.Equal("Done action cannot be null", Assert.Throws<Exception>(() => new LazyRepo().LoadFromDevice(null)).Message);
+        }
+
+        [Fact]
+        public void RepositoryBaseLazy_FailedLoadIsRetriedAndDoneMayStartAnotherLoad()
+        {
+            var repo = new LazyRepo { Fail = true };
+            bool? ok = null;
+            repo.LoadFromDevice((s, e) => ok = e.Success);
+            repo.LoadFromDevice((s, e) => ok = e.Success);
+            Assert.Equal(2, repo.Loads);
+            Assert.False(ok);
+
+            repo.Fail = false;
+            repo.Later = true;
+            repo.LoadFromDevice((s, e) => { repo.Reset(); repo.LoadFromDevice((s2, e2) => ok = e2.Success); });
+            repo.Finish();
+            Assert.True(repo.IsProcessing());
+            repo.Finish();
+            Assert.True(ok);
+            Assert.False(repo.IsProcessing());
         }
 
         // ---- ObservableEnumerable + AutoAggregation

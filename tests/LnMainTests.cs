@@ -9,6 +9,7 @@ using System.Net.Sockets;
 using System.Threading;
 using AppLib;
 using AppLib.SharedStrings;
+using NLog;
 using pclibCS;
 using pclibCS.Connect;
 using pclibCS.External;
@@ -332,6 +333,29 @@ public class LnMainTests : IDisposable
         Until(() => forcedWhenDropped != null);
         Assert.True(forcedWhenDropped);
         Assert.Equal(State.Disconnected, first.State);
+    }
+
+    // Connecting again after the host dropped the session must not handle the host's transactions twice.
+    [Fact]
+    public void ReconnectAfterHostDrop_ServerTransactionHandledOnce()
+    {
+        var log = new NLog.Targets.MemoryTarget { Layout = "${message}" };
+        LogManager.Setup().LoadConfiguration(c => c.ForLogger().FilterMinLevel(LogLevel.Warn).WriteTo(log));
+        _cleanup.Add(() => LogManager.Configuration = null);
+        var first = NewMain(StartHost());
+        Connect(first);
+        _stopHost();
+        Until(() => first.State == State.Disconnected);
+        int port = StartHost();
+        first.LoginContext.Port = (uint)port;
+        Assert.Equal(State.Authenticated, Connect(first).Item1);
+        bool dropped = false;
+        first.DisconnectedByHost += () => dropped = true;
+
+        Connect(NewMain(port));
+
+        Until(() => dropped);
+        Assert.Single(log.Logs, l => l.StartsWith("Logged out by the host"));
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
 using System.IO;
 using System.Xml;
@@ -8,6 +9,27 @@ namespace AppLib
 {
     public class GenericSerializer
     {
+        // XmlSerializer reuses its generated assembly only for the plain (type) constructor. With
+        // extra types every new instance generates and loads another one, so those are kept here.
+        static readonly Dictionary<string, XmlSerializer> serializers = new Dictionary<string, XmlSerializer>();
+
+        static XmlSerializer GetSerializer(Type type, Type[] extraTypes)
+        {
+            string key = type.AssemblyQualifiedName;
+            if (extraTypes != null)
+                foreach (Type t in extraTypes)
+                    key += "|" + t.AssemblyQualifiedName;
+            lock (serializers)
+            {
+                XmlSerializer serializer;
+                if (!serializers.TryGetValue(key, out serializer))
+                {
+                    serializer = new XmlSerializer(type, extraTypes);
+                    serializers.Add(key, serializer);
+                }
+                return serializer;
+            }
+        }
 
         /// <summary>
         /// Wraps the serializer and rethrows any failure.
@@ -50,7 +72,7 @@ namespace AppLib
 
             try
             {
-                serializer = new XmlSerializer(typeof(T), extraTypes);
+                serializer = GetSerializer(typeof(T), extraTypes);
                 writer = new StringWriter();
                 serializer.Serialize(writer, obj);
                 writer.Flush();
@@ -78,7 +100,7 @@ namespace AppLib
 
         public static void Serialize<T>(T obj, XmlWriter writer, Type[] extraTypes)
         {
-            XmlSerializer serializer = new XmlSerializer(typeof(T), extraTypes);
+            XmlSerializer serializer = GetSerializer(typeof(T), extraTypes);
             serializer.Serialize(writer, obj);
         }
 
@@ -90,7 +112,7 @@ namespace AppLib
 
         public static T Deserialize<T>(XmlReader reader, Type[] extraTypes)
         {
-            XmlSerializer serializer = new XmlSerializer(typeof(T), extraTypes);
+            XmlSerializer serializer = GetSerializer(typeof(T), extraTypes);
             return (T)serializer.Deserialize(reader);
         }
 
@@ -135,7 +157,7 @@ namespace AppLib
 
             try
             {
-                serializer = new XmlSerializer(typeof(T), extraTypes);
+                serializer = GetSerializer(typeof(T), extraTypes);
                 reader = new StringReader(XML);
                 return (T)serializer.Deserialize(reader);
             }

@@ -655,8 +655,9 @@ namespace AppLib
                     break;
 
                 case MainState.Authenticated:
-                    // This handler is added on every Authenticated transition. Disconnect is what
-                    // removes it.
+                    // This handler is added on every Authenticated transition. Disconnect removes
+                    // it; after a disconnect by the host it is still there, so it is removed first.
+                    _Processor.ServerTranCompleted -= _Processor_ServerTranCompleted;
                     _Processor.ServerTranCompleted += _Processor_ServerTranCompleted;
 
                     if (_UseDatabase)

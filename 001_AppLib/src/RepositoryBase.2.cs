@@ -32,10 +32,12 @@ namespace AppLib
             if (!loaded)
             {
                 SetDoneAction(doneAction);
-                LoadFromDeviceImpl(doneAction);
-                // The flag is set right after the load starts, so a second call made before
-                // completion takes the cached branch.
+                // The flag is set as the load starts, so a second call made before completion
+                // takes the cached branch. A failed load clears it, so the next call loads again.
                 loaded = true;
+                EventHandler<RepositoryResultEventArgs> done = (s, e) => { loaded = e.Success; doneAction(s, e); };
+                SetDoneAction(done);
+                LoadFromDeviceImpl(done);
             }
             else
             {

@@ -9,6 +9,7 @@ namespace AppLib
         private static Logger logger = LogManager.GetCurrentClassLogger();
 
         private EventHandler<RepositoryResultEventArgs> _doneAction;
+        private bool _doneActionSet;
 
         public abstract void LoadFromDevice(EventHandler<RepositoryResultEventArgs> doneAction);
         public abstract void SaveToDevice(EventHandler<RepositoryResultEventArgs> doneAction);
@@ -40,15 +41,19 @@ namespace AppLib
                 throw new Exception("Done action cannot be null");
             }
             _doneAction = doneAction;
+            _doneActionSet = true;
         }
 
         protected void Done(RepositoryResultEventArgs result)
         {
             logger.Info("RepositoryBase done action with result:{0}, info:{1}", result.Success, result.Info == null ? "" : result.Info.ToString());
             // The callback runs before the slot is cleared, so IsProcessing still returns true
-            // inside it. If the callback throws, the slot stays set.
+            // inside it. A load or save the callback starts keeps its own slot. If the callback
+            // throws, the slot stays set.
+            _doneActionSet = false;
             _doneAction(this, result);
-            ClearDoneAction();
+            if (!_doneActionSet)
+                ClearDoneAction();
         }
 
         private void ClearDoneAction()

@@ -86,11 +86,8 @@ namespace AppLib
             try
             {
                 XmlSerializer serializer = new XmlSerializer(type);
-                // If Serialize throws, the stream is never closed and the file stays locked until
-                // finalization.
-                Stream fileStream = new FileStream(file, FileMode.Create);
-                serializer.Serialize(fileStream, instance);
-                fileStream.Close();
+                using (Stream fileStream = new FileStream(file, FileMode.Create))
+                    serializer.Serialize(fileStream, instance);
             }
             catch
             {
@@ -107,9 +104,8 @@ namespace AppLib
             try
             {
                 XmlSerializer serializer = new XmlSerializer(typeof(T));
-                Stream fileStream = new FileStream(file, FileMode.Create);
-                serializer.Serialize(fileStream, instance);
-                fileStream.Close();
+                using (Stream fileStream = new FileStream(file, FileMode.Create))
+                    serializer.Serialize(fileStream, instance);
             }
             catch
             {

@@ -36,7 +36,7 @@ namespace AppLib
             int size = Marshal.SizeOf(str);
             byte[] bytes = new byte[size];
             IntPtr ptr = Marshal.AllocHGlobal(size);
-            Marshal.StructureToPtr(str, ptr, true);
+            Marshal.StructureToPtr(str, ptr, false);
             Marshal.Copy(ptr, bytes, 0, size);
             Marshal.FreeHGlobal(ptr);
             return bytes;
@@ -185,8 +185,9 @@ namespace AppLib
                 this.header = header;
                 this.selection = selection;
 
-                // The dialog numbers pages from 1; startIndex and endIndex count from 0.
-                this.startIndex = range.PageFrom - 1;
+                // The dialog numbers pages from 1; startIndex and endIndex count from 0. The range
+                // holds only for a user selection: any other starts at the first tile.
+                this.startIndex = selection == System.Windows.Controls.PageRangeSelection.UserPages ? range.PageFrom - 1 : 0;
                 this.endIndex = range.PageTo - 1;
 
                 this.PageSize = pageSize;

@@ -210,7 +210,9 @@ namespace AppLib.Cfg
             // Read errors go to an empty handler. Compiling through a schema set fills the
             // post-compilation properties, and compile errors throw because the set has no
             // handler.
-            var s = XmlSchema.Read(info.OpenRead(), (a, b) => { });
+            XmlSchema s;
+            using (var stream = info.OpenRead())
+                s = XmlSchema.Read(stream, (a, b) => { });
             var schemaSet = new XmlSchemaSet();
             schemaSet.Add(s);
             schemaSet.Compile();

@@ -348,15 +348,15 @@ namespace AppLib.Connect
         }
 
         /// <summary>
-        /// This requires a selected tree item with an "_Item" property. The server name field stays
-        /// visible only when that item is a group.
+        /// A selected tree item must have an "_Item" property. The server name field stays
+        /// visible only when that item is a group; with nothing selected it is hidden.
         /// </summary>
         private void showAdvOptBox_Unchecked(object sender, RoutedEventArgs e)
         {
             this.tcpGridList.Visibility = Visibility.Collapsed;
             this.StackBtns.Visibility = Visibility.Collapsed;
-            TcpHiearchicalItem selectItem = treeView1.SelectedItem.GetType().GetProperty("_Item").GetValue(treeView1.SelectedItem, null) as TcpHiearchicalItem;
-            if (selectItem.Type == TcpHiearchicalItemType.Group)
+            TcpHiearchicalItem selectItem = treeView1.SelectedItem == null ? null : treeView1.SelectedItem.GetType().GetProperty("_Item").GetValue(treeView1.SelectedItem, null) as TcpHiearchicalItem;
+            if (selectItem != null && selectItem.Type == TcpHiearchicalItemType.Group)
                 this.serverNameGrid.Visibility = Visibility.Visible;
             else
                 this.serverNameGrid.Visibility = Visibility.Collapsed;

@@ -54,12 +54,18 @@ namespace AppLib.Settings
                             }
 
                         }
+                        catch (InvalidOperationException)
+                        {
+                            // Malformed or incompatible XML: the defaults are used, and the next
+                            // save replaces the file.
+                            config = (T)Activator.CreateInstance(typeof(T));
+                        }
                         catch
                         {
                             System.Threading.Thread.Sleep(100);
                         }
-                        // A successful load ends the loop; after 10 failures null is returned and
-                        // the next access tries again.
+                        // A successful load ends the loop; after 10 failures to open the file null
+                        // is returned and the next access tries again.
                         i = config != null ? 10 : i + 1;
                     }
                 }
@@ -68,14 +74,14 @@ namespace AppLib.Settings
         }
 
         /// <summary>
-        /// Returns false only if the file does not exist; it also returns true after all 10 write
-        /// attempts fail.
+        /// Returns false if the file does not exist or all 10 write attempts fail.
         /// </summary>
         public static bool SaveConfigData()
         {
+            bool fileOpenException = false;
             for (int i = 0; i < 10;)
             {
-                bool fileOpenException = false;
+                fileOpenException = false;
                 try
                 {
                     if (!File.Exists(_path))
@@ -102,7 +108,7 @@ namespace AppLib.Settings
                 }
                 i = !fileOpenException ? 10 : i + 1;
             }
-            return true;
+            return !fileOpenException;
         }
 
     }

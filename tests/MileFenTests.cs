@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -91,6 +92,15 @@ public class MileFenTests : IDisposable
     }
 
     [Fact]
+    public void CorruptConfig_FallsBackToDefaultsAndIsRewritten()
+    {
+        File.WriteAllText(_run.Conf, "<Config>");
+        Config config = Config.LoadConfig(_run.Conf);
+        Assert.InRange(config.m_Hour, 0, 23);
+        Assert.Contains("<m_Hour>" + config.m_Hour + "<", File.ReadAllText(_run.Conf));
+    }
+
+    [Fact]
     public void ExitCachesUnsentRecords_NextStartSendsThem()
     {
         _run.SyncedToday();
@@ -107,6 +117,31 @@ public class MileFenTests : IDisposable
         second.InitSetTryIntervals(0, 1, 0);
         _run.Start(second);
         MileFenRun.WaitFor(() => _run.Has("  events: t=cached p=x") && _run.Has("  keyvals: si=s k=kc v=y"));
+    }
+
+    [Fact]
+    public void CacheEndingRightAfterAKey_DoesNotStopStart()
+    {
+        _run.SyncedToday();
+        File.WriteAllText(_run.Cache, "RECORDTYPE=events\n{\"ti\"");
+        Assert.Null(Xunit.Record.Exception(() => _run.Start(_run.Client())));
+    }
+
+    [Fact]
+    public void FloatIsWrittenWithPointInCommaDecimalCulture()
+    {
+        CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            JsonWriter json = new JsonWriter();
+            json.Add("f", 1.5f);
+            Assert.Equal("{\"f\":1.5}", json.GetResult());
+        }
+        finally
+        {
+            Thread.CurrentThread.CurrentCulture = culture;
+        }
     }
 
     [Fact]

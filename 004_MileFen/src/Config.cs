@@ -34,12 +34,11 @@ namespace MileFen
             XmlSerializer serializer = XmlSerializer.FromTypes(new Type[] { typeof(Config) })[0];
             Config ret = null;
 
-            // Any read or parse failure falls back to defaults. The stream is not closed if
-            // Deserialize throws.
+            // Any read or parse failure falls back to defaults.
             try {
-                System.IO.Stream reader = new System.IO.FileStream(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read);
-                ret = (Config) serializer.Deserialize(reader);
-                reader.Close();
+                using (System.IO.Stream reader = new System.IO.FileStream(filename, System.IO.FileMode.Open, System.IO.FileAccess.Read)) {
+                    ret = (Config) serializer.Deserialize(reader);
+                }
             }
             catch { }
 
@@ -66,9 +65,9 @@ namespace MileFen
                 XmlSerializer serializer = XmlSerializer.FromTypes(new Type[] { typeof(Config) })[0];
                 // FileMode.Create truncates an existing file; failures are swallowed, so a failed
                 // save leaves the previous state unknown.
-                Stream writer = new FileStream(filename, System.IO.FileMode.Create);
-                serializer.Serialize(writer, this);
-                writer.Close();
+                using (Stream writer = new FileStream(filename, System.IO.FileMode.Create)) {
+                    serializer.Serialize(writer, this);
+                }
             }
             catch { }
         }

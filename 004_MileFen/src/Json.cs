@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Text;
 
 namespace MileFen
@@ -111,9 +112,7 @@ namespace MileFen
         public void Add(String Name, float Float)
         {
             PutKey(Name);
-            // Uses the current culture, so in a comma-decimal culture 1.5 becomes "1,5" and breaks
-            // the JSON.
-            m_Builder.Append(Float.ToString());
+            m_Builder.Append(Float.ToString(CultureInfo.InvariantCulture));
         }
 
         public void Add(String Name, String String)
@@ -255,8 +254,7 @@ namespace MileFen
             if (!DecodeString(false))
                 return false;
             SkipWhite();
-            // No bounds check here; a line ending right after a key throws IndexOutOfRange.
-            if (m_Str[m_Pos] != ':')
+            if (m_Pos >= m_Len || m_Str[m_Pos] != ':')
                 return false;
             m_Pos++;
             SkipWhite();

@@ -370,12 +370,14 @@ namespace MileFen {
 						}
 						bok2 = reader.GetNext();
 					}
-					if (m_Config.m_Cid == null) {
+					if (m_Config.m_Cid == null || m_Config.m_Cid.Equals(string.Empty)) {
 						SetErrorInterval();
+						m_Wc.Dispose();
 						return;
 					}
 				} catch {
 					SetErrorInterval();
+					m_Wc.Dispose();
 					return;
 				}
 			}
@@ -597,8 +599,8 @@ namespace MileFen {
 
 		private static string GetVersionFromRegistry() {
 			var builder = new StringBuilder();
-			using (Microsoft.Win32.RegistryKey ndpKey = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, "")
-				.OpenSubKey("SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\")) {
+			using (Microsoft.Win32.RegistryKey baseKey = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, ""))
+			using (Microsoft.Win32.RegistryKey ndpKey = baseKey.OpenSubKey("SOFTWARE\\Microsoft\\NET Framework Setup\\NDP\\")) {
 				foreach (string versionKeyName in ndpKey.GetSubKeyNames()) {
 					if (versionKeyName.StartsWith("v")) {
 						Microsoft.Win32.RegistryKey versionKey = ndpKey.OpenSubKey(versionKeyName);
@@ -627,8 +629,10 @@ namespace MileFen {
 								if (install == "") builder.Append(versionKeyName + "  " + version + "; ");
 								else if (sp != "" && install == "1") builder.Append(subKeyName + "  " + version + "  SP" + sp + "; ");
 								else if (install == "1") builder.Append(subKeyName + "  " + version + "; ");
+								subKey.Close();
 							}
 						}
+						versionKey.Close();
 					}
 				}
 			}
@@ -637,8 +641,9 @@ namespace MileFen {
 
 		public static string GetComponent(string hwclass, string syntax) {
 			try {
-				ManagementObjectSearcher mos = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM " + hwclass);
-				foreach (ManagementObject mo in mos.Get()) {
+				using (ManagementObjectSearcher mos = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM " + hwclass))
+				using (ManagementObjectCollection moc = mos.Get())
+				foreach (ManagementObject mo in moc) {
 					return Convert.ToString(mo[syntax]);
 				}
 			} catch {
@@ -648,8 +653,9 @@ namespace MileFen {
 
 		public static long GetComponentLong(string hwclass, string syntax) {
 			try {
-				ManagementObjectSearcher mos = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM " + hwclass);
-				foreach (ManagementObject mo in mos.Get()) {
+				using (ManagementObjectSearcher mos = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM " + hwclass))
+				using (ManagementObjectCollection moc = mos.Get())
+				foreach (ManagementObject mo in moc) {
 					long iret = 0;
 					string s = Convert.ToString(mo[syntax]);
 					try {
@@ -674,7 +680,7 @@ namespace MileFen {
 			Log(lib, "Sys.Biosver", GetComponent("Win32_BIOS", "Name"));
 			Log(lib, "Sys.Proctype", GetComponent("Win32_Processor", "Name"));
 			Log(lib, "Sys.Procfreqv", (int) GetComponentLong("Win32_Processor", "CurrentClockSpeed"));
-			Log(lib, "Sys.Physram", (int) GetComponentLong("Win32_ComputerSystem", "TotalPhysicalMemory"));
+			Log(lib, "Sys.Physram", GetComponentLong("Win32_ComputerSystem", "TotalPhysicalMemory").ToString());
 			Log(lib, "Sys.Virtram", (int) GetComponentLong("Win32_OperatingSystem", "TotalVirtualMemorySize"));
 			Log(lib, "Sys.Dotnetver", GetVersionFromRegistry());
 			return false;

@@ -9,13 +9,13 @@ using pclibCS.Protocol;
 using Xunit;
 
 /// <summary>A host stand-in on a free port over a data folder made here (lifts 1 to 6, see Make).</summary>
-public class H5Host : IDisposable
+public class SampleHost : IDisposable
 {
-    public readonly string Dir = Path.Combine(Path.GetTempPath(), "h5-" + Guid.NewGuid().ToString("N"));
+    public readonly string Dir = Path.Combine(Path.GetTempPath(), "host-" + Guid.NewGuid().ToString("N"));
     public readonly LnHost.Host Host;
     public readonly int Port;
 
-    public H5Host()
+    public SampleHost()
     {
         Make();
         Host = new LnHost.Host(Dir, 56);
@@ -53,12 +53,12 @@ public class H5Host : IDisposable
     }
 }
 
-public class CmdGetCameraImageTests : IClassFixture<H5Host>, IDisposable
+public class CmdGetCameraImageTests : IClassFixture<SampleHost>, IDisposable
 {
-    readonly H5Host host;
-    readonly string output = Path.Combine(Path.GetTempPath(), "h5-" + Guid.NewGuid().ToString("N") + ".jpg");
+    readonly SampleHost host;
+    readonly string output = Path.Combine(Path.GetTempPath(), "host-" + Guid.NewGuid().ToString("N") + ".jpg");
 
-    public CmdGetCameraImageTests(H5Host host) { this.host = host; }
+    public CmdGetCameraImageTests(SampleHost host) { this.host = host; }
     public void Dispose() { File.Delete(output); }
 
     /// <summary>Runs the program as users do (mono, its own process); returns the exit code and stdout.</summary>

@@ -14,12 +14,12 @@ using serverModelLib;
 using serverModelLib.Model;
 using Xunit;
 
-/// <summary>LnMain's database cache against the host stand-in (issue 4). LnMain's processor and the cache are
+/// <summary>LnMain's database cache against the host stand-in. LnMain's processor and the cache are
 /// process-wide, so every in-process LnMain test belongs to the collection "LnMain".</summary>
 [Collection("LnMain")]
 public class DbCacheTests : IDisposable
 {
-    readonly H5Host host = new H5Host();
+    readonly SampleHost host = new SampleHost();
     LnMain ln;
 
     public void Dispose()

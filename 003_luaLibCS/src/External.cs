@@ -43,11 +43,9 @@ namespace luaLibCS
            String xmlNotificationFileName, String outputNotificationFileName,
            ref String errString, int errLen)
         {
-            IntPtr errPtr = IntPtr.Zero;
-
             // errLen is the size of the native buffer in bytes. The native side is told the same
             // size, so it cannot be given more room than is allocated here.
-            errPtr = Marshal.AllocHGlobal(errLen);
+            IntPtr errPtr = Marshal.AllocHGlobal(errLen);
 
             // Clear error buffer
             for (int i = 0; i < errLen; i++)
@@ -91,9 +89,7 @@ namespace luaLibCS
             uint num = EntryPoints.GetSupportedNotifications(ref ptr);
             if (ptr != IntPtr.Zero)
             {
-                NotifDef[] ret;
-                ret = Utils.StructArrayFromIntPtr<NotifDef>(ptr, num);
-                return ret;
+                return Utils.StructArrayFromIntPtr<NotifDef>(ptr, num);
             }
             return null;
         }
@@ -104,9 +100,7 @@ namespace luaLibCS
             uint num = EntryPoints.GetSupportedActions(ref ptr);
             if (ptr != IntPtr.Zero)
             {
-                ActionDef[] ret;
-                ret = Utils.StructArrayFromIntPtr<ActionDef>(ptr, num);
-                return ret;
+                return Utils.StructArrayFromIntPtr<ActionDef>(ptr, num);
             }
             return null;
         }

@@ -847,7 +847,6 @@ namespace MileFen {
 					break;
 			}
 			if (bNeedAll) {
-				s = Environment.OSVersion.ToString();
 				Log(lib, "Sys.Osname", Environment.OSVersion.ToString());
 				Log(lib, "Sys.Osversion", Environment.OSVersion.Version.ToString());
 			}

@@ -860,7 +860,7 @@ namespace MileFen {
 			if (iOffs < 0) s = string.Format("-{0}:{1:00}", -iOffs / 60, (-iOffs % 60)); else s = string.Format("+{0}:{1:00}", iOffs / 60, (iOffs % 60)); 
 			Log(lib, "Sys.Timezone", s);
 			try {
-				Log(lib, "Sys.Vcardcount", (int) Screen.AllScreens.Length);
+				Log(lib, "Sys.Vcardcount", Screen.AllScreens.Length);
 			} catch {
 				Log(lib, "Sys.Vcardcount", 1);
 			}

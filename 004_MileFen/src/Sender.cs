@@ -131,8 +131,7 @@ namespace MileFen {
 			byte[] res_md5 = m_Md5.ComputeHash(data, 0, packetlen);
 			if (!CmpMd5(res_md5, md5)) return null;
 			
-			string result = Encoding.UTF8.GetString(data, 0, packetlen);
-			return result;
+			return Encoding.UTF8.GetString(data, 0, packetlen);
 		}
 	}
 	

@@ -391,7 +391,6 @@ namespace MileFen
             StreamReader reader;
             Type rtype = null;
             int rindx = -1;
-            int count = m_RecordData.RecordTypesCount();
             JsonReader Reader = new JsonReader();
             bool ret = false;
 

@@ -459,10 +459,10 @@ namespace AppLib
             _databaseStarted = true;
         }
 
-        void _database_HasErrorsChanged(bool obj)
+        void _database_HasErrorsChanged(bool hasErrors)
         {
             if (DbHasErrorsChanged != null)
-                DbHasErrorsChanged(obj);
+                DbHasErrorsChanged(hasErrors);
         }
         void StopDb()
         {

@@ -579,8 +579,7 @@ namespace AppLib
 
         private String FomatConnectingToString()
         {
-            String str = String.Format(Resources.ConnectingTo, FormatHostString());
-            return str;
+            return String.Format(Resources.ConnectingTo, FormatHostString());
         }
 
         private void _connectionWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)

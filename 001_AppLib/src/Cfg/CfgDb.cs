@@ -200,8 +200,7 @@ namespace AppLib.Cfg
             else
             {
                 crc = Externals.CalcCRC32(schemaFile.FullName);
-                var schema = getSchemaFromFileInfo(schemaFile);
-                return schema;
+                return getSchemaFromFileInfo(schemaFile);
             }
         }
 
@@ -216,8 +215,7 @@ namespace AppLib.Cfg
             var schemaSet = new XmlSchemaSet();
             schemaSet.Add(s);
             schemaSet.Compile();
-            s = schemaSet.Schemas().Cast<XmlSchema>().First();
-            return s;
+            return schemaSet.Schemas().Cast<XmlSchema>().First();
         }
 
   

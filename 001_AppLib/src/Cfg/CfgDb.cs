@@ -109,10 +109,10 @@ namespace AppLib.Cfg
 
             foreach (var str in strings)
             {
-                var tmp = str.Split('=');
-                if (Path.GetFileNameWithoutExtension(tmp[0]) == langCode)
+                var parts = str.Split('=');
+                if (Path.GetFileNameWithoutExtension(parts[0]) == langCode)
                 {
-                    var filename = tmp[1];
+                    var filename = parts[1];
                     // The value is used as a search pattern in vm/, and the first entry found is
                     // opened.
                     var vms = vmDbDir.GetFiles(filename);
@@ -173,13 +173,13 @@ namespace AppLib.Cfg
             var list = new List<VmLangPair>();
             foreach (var str in strings)
             {
-                // Every line needs an '=', or tmp[1] throws.
-                var tmp = str.Split('=');
+                // Every line needs an '=', or parts[1] throws.
+                var parts = str.Split('=');
                 var vmat = new VmLangPair()
                 {
-                    LangCode = Path.GetFileNameWithoutExtension(tmp[0]),
-                    Language = SharedStrings.Resources.ResourceManager.GetString(Path.GetFileNameWithoutExtension(tmp[0])),
-                    FileName = tmp[1]
+                    LangCode = Path.GetFileNameWithoutExtension(parts[0]),
+                    Language = SharedStrings.Resources.ResourceManager.GetString(Path.GetFileNameWithoutExtension(parts[0])),
+                    FileName = parts[1]
                 };
                 list.Add(vmat);
             }
@@ -306,10 +306,10 @@ namespace AppLib.Cfg
             var versionDir = fwDbDir.GetDirectories(fwVersion);
             if (versionDir.Length > 0)
             {
-                var tmp = versionDir[0].GetFiles(filename);
-                if (tmp.Length > 0)
+                var files = versionDir[0].GetFiles(filename);
+                if (files.Length > 0)
                 {
-                    return tmp[0];
+                    return files[0];
                 }
             }
             return null;
@@ -345,10 +345,10 @@ namespace AppLib.Cfg
                 
                 if (versionDir.Length > 0)
                 {
-                    FileInfo[] targetDir = versionDir[0].GetFiles(filename);
-                    if (targetDir.Length > 0)
+                    FileInfo[] targetFiles = versionDir[0].GetFiles(filename);
+                    if (targetFiles.Length > 0)
                     {
-                        return targetDir[0];
+                        return targetFiles[0];
                     }
                 }
             }

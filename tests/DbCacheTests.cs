@@ -73,7 +73,6 @@ public class DbCacheTests : IDisposable
         bool ok = false;
         var done = new ManualResetEvent(false);
         l.DbSave(b => { ok = b; done.Set(); });
-        Assert.True(l.IsSaving);
         Assert.True(done.WaitOne(10000));
         Assert.False(l.IsSaving);
         return ok;

@@ -1,4 +1,4 @@
-// Stand-in for the statistics server that the MileFen client (004_MileFen) reports to. HTTP on 127.0.0.1; speaks the
+// Stand-in for the statistics server that the MileFen client reports to. HTTP on 127.0.0.1; speaks the
 // client's protocol: a cid for a plain request, a temporary cid + challenge and then AES packets keyed by
 // MD5(key + cid + counter) for a secured client; answers {"id":"0"} (112 for a cid it never handed out) and writes
 // every record it receives to its output.

@@ -1,5 +1,5 @@
 /* Stand-in for the maker's native lua_lib library (lua_lib.dll), which cannot be had.
- * 003_luaLibCS calls it through DllImport "lua_lib.dll"; under Mono luaLibCS.dll.config maps that to liblua_lib.so.
+ * luaLibCS calls it through DllImport "lua_lib.dll"; under Mono luaLibCS.dll.config maps that to liblua_lib.so.
  *
  * Definition files (input of lua_lib_compile), one plain XML format for both the IO and the notification definitions:
  *   <?xml version="1.0"?>                      (optional; comments <!-- --> are allowed between elements)

@@ -6,12 +6,12 @@ cd "$(dirname "$0")/../.."
 PORT=${PORT:-18000}
 BIN=bin/Debug/net48
 dotnet build -v q -nologo stubs/StatsServer/StatsServer.csproj >/dev/null
-dotnet build -v q -nologo 004_MileFen/example/MileFenExample.csproj >/dev/null
+dotnet build -v q -nologo MileFen/example/MileFenExample.csproj >/dev/null
 OUT=$(mktemp)
 mono stubs/StatsServer/$BIN/StatsServer.exe "$PORT" examplekey >"$OUT" &
 SERVER=$!
 sleep 1
-mono 004_MileFen/example/$BIN/MileFenExample.exe "http://127.0.0.1:$PORT/" examplekey || RC=$?
+mono MileFen/example/$BIN/MileFenExample.exe "http://127.0.0.1:$PORT/" examplekey || RC=$?
 kill $SERVER
 echo "--- the server received:"
 cat "$OUT"
